@@ -67,7 +67,8 @@ namespace AVILibrary
         // This is used in conjunction with JunkOffset to calculate the size of the first LIST to contain the JUNK
         // This is because of a quirk in Adobe Premiere editing the size of the first LIST to contain the JUNK block
         // instead of moving it upwards to make space for the INFO block
-        private static long JunkListSizeOffset;
+        // -1 when the JUNK is a top-level chunk, which has no parent LIST to shrink.
+        private static long JunkListSizeOffset = -1;
         /// <summary>
         /// Size field of the LIST whose last child is the JUNK chunk; shrunk by the JUNK's total
         /// size when that JUNK is turned into a LIST.
@@ -147,7 +148,7 @@ namespace AVILibrary
 
         private static void ReadAVI(string filename, bool keepOpen)
         {
-            infoOffset = JunkOffset = -1;
+            infoOffset = JunkOffset = JunkListSizeOffset = -1;
             tags = new AVITags();
 
             // Open the file in the read mode
@@ -429,11 +430,15 @@ namespace AVILibrary
                         // reduce the JUNK block size, we'll put the LIST in a bit later
                         try
                         {
-                            bw.BaseStream.Seek(JunkListSizeOffset, SeekOrigin.Begin);
-                            // The JUNK is being removed from its parent list, so the parent
-                            // shrinks by the JUNK's whole size, header included.
-                            JunkListSize -= (oldLen + 8);
-                            bw.Write((System.Int32)JunkListSize);
+                            // A JUNK that ends a top-level LIST is being removed from it, so that
+                            // list shrinks by the JUNK's whole size, header included; a top-level
+                            // JUNK has no parent list and the RIFF size stays.
+                            if (JunkListSizeOffset != -1)
+                            {
+                                bw.BaseStream.Seek(JunkListSizeOffset, SeekOrigin.Begin);
+                                JunkListSize -= (oldLen + 8);
+                                bw.Write((System.Int32)JunkListSize);
+                            }
                             bw.BaseStream.Position = JunkOffset;
                             // Only the id changes; the old JUNK size field is kept as the new
                             // LIST's size.

@@ -78,7 +78,7 @@ namespace AVILibrary.Tests
         }
 
         [Fact]
-        public void WriteTurnsJunkEndingHdrlIntoInfoList()
+        public void WriteTurnsJunkEndingHdrlOrTopLevelJunkIntoInfoList()
         {
             byte[] hdrl = List("LIST", "hdrl", Chunk("avih", new byte[56]), Chunk("JUNK", new byte[100]));
             string path = Avi("hdrljunk.avi", hdrl, Movi);
@@ -88,6 +88,13 @@ namespace AVILibrary.Tests
             byte[] bytes = File.ReadAllBytes(path);
             Assert.Equal(hdrl.Length - 8 - 108, BitConverter.ToInt32(bytes, 16));
             Assert.Equal("LISTINFO", Encoding.ASCII.GetString(bytes, hdrl.Length - 96, 4) + Encoding.ASCII.GetString(bytes, hdrl.Length - 88, 4));
+            Assert.Equal("Hdrl Junk", AVILib.ReadAVITags(path).name);
+
+            // A top-level JUNK has no parent LIST to shrink, even right after the write above.
+            string topPath = Avi("topjunk.avi", Hdrl, Chunk("JUNK", new byte[200]), Movi);
+            AVILib.WriteAVI(topPath, new AVILib.AVITags { name = "Top Junk", nameToggle = true });
+            Assert.Equal("RIFF", Encoding.ASCII.GetString(File.ReadAllBytes(topPath), 0, 4));
+            Assert.Equal("Top Junk", AVILib.ReadAVITags(topPath).name);
             Assert.Equal("Hdrl Junk", AVILib.ReadAVITags(path).name);
         }
 
