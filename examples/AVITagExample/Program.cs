@@ -37,7 +37,7 @@ namespace AVITagExample
 
         private static void PrintTags(AVILib.AVITags tags)
         {
-            foreach (var field in typeof(AVILib.AVITags).GetFields())
+            foreach (System.Reflection.FieldInfo field in typeof(AVILib.AVITags).GetFields())
             {
                 if (field.FieldType == typeof(string) && field.GetValue(tags) != null)
                     Console.WriteLine("  " + field.Name + ": " + field.GetValue(tags));
