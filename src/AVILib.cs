@@ -68,7 +68,7 @@ namespace AVILibrary
         // This is because of a quirk in Adobe Premiere editing the size of the first LIST to contain the JUNK block
         // instead of moving it upwards to make space for the INFO block
         // -1 when the JUNK is a top-level chunk, which has no parent LIST to shrink.
-        private static long JunkListSizeOffset = -1;
+        private static long JunkListSizeOffset;
         /// <summary>
         /// Size field of the LIST whose last child is the JUNK chunk; shrunk by the JUNK's total
         /// size when that JUNK is turned into a LIST.

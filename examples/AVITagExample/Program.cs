@@ -39,8 +39,9 @@ namespace AVITagExample
         {
             foreach (System.Reflection.FieldInfo field in typeof(AVILib.AVITags).GetFields())
             {
-                if (field.FieldType == typeof(string) && field.GetValue(tags) != null)
-                    Console.WriteLine("  " + field.Name + ": " + field.GetValue(tags));
+                object value = field.GetValue(tags);
+                if (value is string)
+                    Console.WriteLine("  " + field.Name + ": " + value);
             }
         }
     }
