@@ -98,13 +98,18 @@ namespace AVILibrary
             MergeTags(ref newTags, tags);
             bw = new BinaryWriter(fs);
             byte[] data = CreateInfoBlock(newTags);
-            if (!ReplaceInfoBlock(data))
+            try
             {
-               RaiseCustomException("Failed replacing info block");
+                if (!ReplaceInfoBlock(data))
+                {
+                   RaiseCustomException("Failed replacing info block");
+                }
             }
-
-            br.Close();
-            bw.Close();
+            finally
+            {
+                br.Close();
+                bw.Close();
+            }
             return true;
         }
 
@@ -151,8 +156,8 @@ namespace AVILibrary
             infoOffset = JunkOffset = JunkListSizeOffset = -1;
             tags = new AVITags();
 
-            // Open the file in the read mode
-            fs =File.Open(filename,FileMode.Open,FileAccess.ReadWrite,FileShare.ReadWrite);
+            // Open the file in the read mode, and for writing too when it stays open for WriteAVI
+            fs =File.Open(filename,FileMode.Open,keepOpen ? FileAccess.ReadWrite : FileAccess.Read,FileShare.ReadWrite);
 
             br = new BinaryReader(fs);
             try
@@ -210,7 +215,7 @@ namespace AVILibrary
             }
 
             // Without an INFO list or spare JUNK there is nowhere to write tags in place.
-            if (infoOffset == -1 && JunkOffset==-1) RaiseCustomException("No INFO or JUNK block, can not be tagged.");
+            if (infoOffset == -1 && JunkOffset==-1) { br.Close(); RaiseCustomException("No INFO or JUNK block, can not be tagged."); }
             if(!keepOpen) br.Close();
         }
 
@@ -403,6 +408,9 @@ namespace AVILibrary
 		private static bool ReplaceInfoBlock(byte[] data)
 		{
 			long oldLen;
+			// The JUNK's size before it became a LIST, and the INFO list turned into
+			// JUNK on the first failure; both are put back if the JUNK has no room either.
+			long junkLen = 0, oldInfoOffset = -1;
 			bool triedExpanding = false;
             while (true)
 			{
@@ -417,8 +425,8 @@ namespace AVILibrary
                     }
                     br.BaseStream.Seek(JunkOffset+4, SeekOrigin.Begin);
                     oldLen = br.ReadInt32();
-                    restoreOffset = infoOffset;
-                    restoreLen = oldLen;
+                    restoreOffset = JunkOffset;
+                    restoreLen = junkLen = oldLen;
                     // 36 bytes is the minimum JUNK size accepted to hold an INFO list.
                     if (oldLen < 36)
                     {
@@ -488,8 +496,29 @@ namespace AVILibrary
                     }
                     else
                     {
-                        // On the first failure the current LIST is turned into JUNK and the loop
-                        // starts again from the top-level JUNK; a second failure returns false.
+                        // A LIST made from the JUNK goes back to being that JUNK in its parent
+                        // list, and the INFO list turned into JUNK becomes a LIST again.
+                        if (infoOffset == JunkOffset)
+                        {
+                            bw.BaseStream.Seek(JunkOffset, SeekOrigin.Begin);
+                            WriteFourCC("JUNK");
+                            bw.Write((System.Int32)junkLen);
+                            if (JunkListSizeOffset != -1)
+                            {
+                                bw.BaseStream.Seek(JunkListSizeOffset, SeekOrigin.Begin);
+                                JunkListSize += (junkLen + 8);
+                                bw.Write((System.Int32)JunkListSize);
+                            }
+                            if (oldInfoOffset != -1)
+                            {
+                                bw.BaseStream.Seek(oldInfoOffset, SeekOrigin.Begin);
+                                WriteFourCC("LIST");
+                            }
+                            bw.Flush();
+                            return false;
+                        }
+                        // On the first failure an INFO list is turned into JUNK and the loop
+                        // starts again from the top-level JUNK.
                         if (JunkOffset != -1 && !triedExpanding)
                         {
                             //If we have an existing junk block and we're out of room we should overwrite it with our INFO block still!
@@ -502,6 +531,7 @@ namespace AVILibrary
                                 bw.BaseStream.Seek(infoOffset, SeekOrigin.Begin);
                                 WriteFourCC("JUNK");
                             }
+                            oldInfoOffset = infoOffset;
                             infoOffset = -1; // toggle offset back to grow, loop round get us to a second attempt
                         }
                         else

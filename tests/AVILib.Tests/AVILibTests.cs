@@ -124,10 +124,17 @@ namespace AVILibrary.Tests
             string small = Avi("small.avi", Hdrl, Chunk("JUNK", new byte[20]), Movi);
             Assert.Contains("too small", Assert.Throws<AVILibException>(() => AVILib.WriteAVI(small, newTags)).Message);
 
+            // No room in an INFO list, a JUNK ending hdrl, or either of an INFO list and a
+            // top-level JUNK: each file stays as it was, its tags included.
             string full = Avi("full.avi", Hdrl, List("LIST", "INFO", Text("INAM", "Old")), Movi);
-            byte[] before = File.ReadAllBytes(full);
-            Assert.Throws<AVILibException>(() => AVILib.WriteAVI(full, newTags));
-            Assert.Equal(before, File.ReadAllBytes(full));
+            string tight = Avi("tight.avi", List("LIST", "hdrl", Chunk("avih", new byte[56]), Chunk("JUNK", new byte[40])), Movi);
+            string both = Avi("both.avi", Hdrl, List("LIST", "INFO", Text("INAM", "Old")), Movi, Chunk("JUNK", new byte[40]));
+            foreach (string path in new[] { full, tight, both })
+            {
+                byte[] before = File.ReadAllBytes(path);
+                Assert.Throws<AVILibException>(() => AVILib.WriteAVI(path, newTags));
+                Assert.Equal(before, File.ReadAllBytes(path));
+            }
         }
     }
 }
