@@ -320,17 +320,13 @@ namespace AVILibrary
         // read and write 4 bytes (little endian)
         private static string ReadFourCC()
         {
-            char[] fourcc = new char[4];
-            fourcc = br.ReadChars(4);
-            string outStr = new string(fourcc);
-            return outStr;
+            return new string(br.ReadChars(4));
         }
 
         private static void WriteFourCC(string fourcc)
         {
 
-            char[] ch = fourcc.ToCharArray();
-            foreach (char c in ch)
+            foreach (char c in fourcc)
                 bw.Write(c);
         }
 
@@ -339,8 +335,7 @@ namespace AVILibrary
         /// </summary>
         private static void PutFourCC(string fourcc, ref System.Collections.Generic.List<byte> data)
         {
-            char[] ch = fourcc.ToCharArray();
-            foreach (char c in ch)
+            foreach (char c in fourcc)
                 data.Add(Convert.ToByte(c));
         }
 		
@@ -466,7 +461,7 @@ namespace AVILibrary
                         }
                     }
                 }
-                while (ExpandListBlock((System.Int64)infoOffset)) ;
+                while (ExpandListBlock(infoOffset)) ;
 				br.BaseStream.Seek(infoOffset+4, SeekOrigin.Begin);
 				oldLen = br.ReadInt32();
                 restoreOffset = infoOffset;
