@@ -229,7 +229,7 @@ namespace AVILibrary
             long newLen;
             // Offset of this list's size field, used later to shrink the list if its trailing JUNK
             // becomes the INFO list.
-            long LastListPos = br.BaseStream.Position-4;
+            long LastListSizeOffset = br.BaseStream.Position-4;
             long LastListSize = len;
             // This gets run on all lists in a file, not just the first
             long endPos = br.BaseStream.Position + (len);
@@ -256,7 +256,7 @@ namespace AVILibrary
                     default:
                         // A list type other than LIST or INFO: its remaining len-4 bytes hold
                         // sub-chunks.
-                        ReadSubListItems(br.BaseStream.Position+len-4, LastListPos, LastListSize, topLevel);
+                        ReadSubListItems(br.BaseStream.Position+len-4, LastListSizeOffset, LastListSize, topLevel);
                         break;
                 }
             }
@@ -551,26 +551,26 @@ namespace AVILibrary
 		}
 		
 		/// <summary>
-		/// Fills each tag in tag1 that the caller did not toggle with the value read from the file,
+		/// Fills each tag in newTags that the caller did not toggle with the value read from the file,
 		/// so existing tags are kept unless overridden.
 		/// </summary>
-		private static void MergeTags(ref AVITags tag1, AVITags tag2)
+		private static void MergeTags(ref AVITags newTags, AVITags fileTags)
 		{
 			// toggle prevents bad merges (overwriting tags with null/blank strings)
-            if (!tag1.nameToggle && tag2.name != null) { tag1.name = tag2.name; tag1.nameToggle = true; }
-            if (!tag1.artistToggle && tag2.artist != null) { tag1.artist = tag2.artist; tag1.artistToggle = true; };
-            if (!tag1.castToggle && tag2.cast != null) { tag1.cast = tag2.cast; tag1.castToggle = true; };
-            if (!tag1.screenwriterToggle && tag2.screenwriter != null) { tag1.screenwriter = tag2.screenwriter; tag1.screenwriterToggle = true; };
-            if (!tag1.producerToggle && tag2.producer != null) { tag1.producer = tag2.producer; tag1.producerToggle = true; };
-            if (!tag1.studioToggle && tag2.studio != null) { tag1.studio = tag2.studio; tag1.studioToggle = true; };
-            if (!tag1.commentToggle && tag2.comment != null) { tag1.comment = tag2.comment; tag1.commentToggle = true; };
-            if (!tag1.genreToggle && tag2.genre != null) { tag1.genre = tag2.genre; tag1.genreToggle = true; };
-            if (!tag1.releaseDateToggle && tag2.releaseDate != null) { tag1.releaseDate = tag2.releaseDate; tag1.releaseDateToggle = true; };
-            if (!tag1.contentRatingToggle && tag2.contentRating != null) { tag1.contentRating = tag2.contentRating; tag1.contentRatingToggle = true; };
-            if (!tag1.copyrightToggle && tag2.copyright != null) { tag1.copyright = tag2.copyright; tag1.copyrightToggle = true; };
-            if (!tag1.encodingToolToggle && tag2.encodingTool != null) { tag1.encodingTool = tag2.encodingTool; tag1.encodingToolToggle = true; };
-            if (!tag1.encodedByToggle && tag2.encodedBy != null) { tag1.encodedBy = tag2.encodedBy; tag1.encodedByToggle = true; };
-            if (!tag1.keywordsToggle && tag2.keywords != null) { tag1.keywords = tag2.keywords; tag1.keywordsToggle = true; };
+            if (!newTags.nameToggle && fileTags.name != null) { newTags.name = fileTags.name; newTags.nameToggle = true; }
+            if (!newTags.artistToggle && fileTags.artist != null) { newTags.artist = fileTags.artist; newTags.artistToggle = true; };
+            if (!newTags.castToggle && fileTags.cast != null) { newTags.cast = fileTags.cast; newTags.castToggle = true; };
+            if (!newTags.screenwriterToggle && fileTags.screenwriter != null) { newTags.screenwriter = fileTags.screenwriter; newTags.screenwriterToggle = true; };
+            if (!newTags.producerToggle && fileTags.producer != null) { newTags.producer = fileTags.producer; newTags.producerToggle = true; };
+            if (!newTags.studioToggle && fileTags.studio != null) { newTags.studio = fileTags.studio; newTags.studioToggle = true; };
+            if (!newTags.commentToggle && fileTags.comment != null) { newTags.comment = fileTags.comment; newTags.commentToggle = true; };
+            if (!newTags.genreToggle && fileTags.genre != null) { newTags.genre = fileTags.genre; newTags.genreToggle = true; };
+            if (!newTags.releaseDateToggle && fileTags.releaseDate != null) { newTags.releaseDate = fileTags.releaseDate; newTags.releaseDateToggle = true; };
+            if (!newTags.contentRatingToggle && fileTags.contentRating != null) { newTags.contentRating = fileTags.contentRating; newTags.contentRatingToggle = true; };
+            if (!newTags.copyrightToggle && fileTags.copyright != null) { newTags.copyright = fileTags.copyright; newTags.copyrightToggle = true; };
+            if (!newTags.encodingToolToggle && fileTags.encodingTool != null) { newTags.encodingTool = fileTags.encodingTool; newTags.encodingToolToggle = true; };
+            if (!newTags.encodedByToggle && fileTags.encodedBy != null) { newTags.encodedBy = fileTags.encodedBy; newTags.encodedByToggle = true; };
+            if (!newTags.keywordsToggle && fileTags.keywords != null) { newTags.keywords = fileTags.keywords; newTags.keywordsToggle = true; };
         }
 
 		private static void CreateNameValue(ref System.Collections.Generic.List<byte> byteList, string tag, string value)
